@@ -3,13 +3,20 @@
  * launcher: `ServerUrl` names the arena server, and `InstallPath` and `LastUsername` are written
  * back by the launcher itself. The instance members talk to the server over one `HttpClient`; the
  * static helpers only touch the install folder and start other programs.
+ *
+ * The server's API, whose JSON fields carry the names of the records in Models.cs:
+ *   GET  /api/status          a ServerStatusInfo
+ *   POST /api/login           {"Username","Password"}, answered by a LoginResult
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Net.Http;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Script.Serialization;
 
 namespace PBTikArenaLauncher
 {
@@ -26,6 +33,8 @@ namespace PBTikArenaLauncher
         /// The settings file sits in the launcher's own folder, as the form's hint tells the user.
         /// </summary>
         private readonly string _iniPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.ini");
+        private readonly HttpClient _http = new HttpClient();
+        private readonly JavaScriptSerializer _json = new JavaScriptSerializer();
 
         /// <summary>
         /// Reads `ServerUrl` from `launcher.ini` once; a missing file or key leaves `BaseUrl`
@@ -139,14 +148,77 @@ namespace PBTikArenaLauncher
             });
         }
 
-        public Task<ServerStatusInfo> FetchStatusAsync(CancellationToken token)
+        /// <summary>
+        /// Asks the server for its status and never throws for a network or server error: an
+        /// unreachable server or an error answer gives `Reachable` false with `ErrorMessage` set.
+        /// The client archive URL is resolved against `BaseUrl`, and one on another origin
+        /// (scheme, host or port) sets `SecurityBlocked`, so the install stops before any download.
+        /// </summary>
+        public async Task<ServerStatusInfo> FetchStatusAsync(CancellationToken token)
         {
-            throw new NotImplementedException();
+            try
+            {
+                using (HttpResponseMessage resp = await _http.GetAsync(BuildUrl("/api/status"), token))
+                {
+                    string body = await resp.Content.ReadAsStringAsync();
+                    if (!resp.IsSuccessStatusCode)
+                    {
+                        return new ServerStatusInfo { ErrorMessage = "Server menjawab HTTP " + (int)resp.StatusCode + "." };
+                    }
+                    ServerStatusInfo status = _json.Deserialize<ServerStatusInfo>(body);
+                    status.Reachable = true;
+                    if (!string.IsNullOrWhiteSpace(status.ClientArchiveUrl))
+                    {
+                        Uri archive = ResolveUrl(status.ClientArchiveUrl);
+                        status.ClientArchiveUrl = archive.AbsoluteUri;
+                        if (Uri.Compare(archive, new Uri(BaseUrl), UriComponents.SchemeAndServer, UriFormat.Unescaped, StringComparison.OrdinalIgnoreCase) != 0)
+                        {
+                            status.SecurityBlocked = true;
+                            status.ErrorMessage = "URL paket client (" + archive.GetLeftPart(UriPartial.Authority) + ") tidak satu origin dengan server " + BaseUrl + "; ditolak oleh kebijakan same-origin.";
+                        }
+                    }
+                    return status;
+                }
+            }
+            catch (Exception ex)
+            {
+                return new ServerStatusInfo { ErrorMessage = "Server tidak dapat dihubungi: " + ex.Message };
+            }
         }
 
-        public Task<LoginResult> LoginAsync(string username, string password, CancellationToken token)
+        /// <summary>
+        /// Empty fields fail at once without a request. Otherwise the server checks the password
+        /// and answers with the account's own data, or with its reason for refusing; a success
+        /// saves the username for the next start. Never throws, since the form's login has no
+        /// catch.
+        /// </summary>
+        public async Task<LoginResult> LoginAsync(string username, string password, CancellationToken token)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrWhiteSpace(username) || string.IsNullOrEmpty(password))
+            {
+                return new LoginResult { Message = "Username dan password wajib diisi." };
+            }
+            try
+            {
+                string request = _json.Serialize(new Dictionary<string, string> { { "Username", username }, { "Password", password } });
+                using (HttpResponseMessage resp = await _http.PostAsync(BuildUrl("/api/login"), new StringContent(request, Encoding.UTF8, "application/json"), token))
+                {
+                    LoginResult result = _json.Deserialize<LoginResult>(await resp.Content.ReadAsStringAsync());
+                    if (string.IsNullOrEmpty(result.Message))
+                    {
+                        result.Message = "Login ditolak server (HTTP " + (int)resp.StatusCode + ").";
+                    }
+                    if (result.Success)
+                    {
+                        WriteSetting("LastUsername", username);
+                    }
+                    return result;
+                }
+            }
+            catch (Exception ex)
+            {
+                return new LoginResult { Message = "Gagal menghubungi server autentikasi: " + ex.Message };
+            }
         }
 
         public Task<PatchSummary> CheckAndApplyPatchesAsync(string installDir, Action<ProgressInfo> progress, CancellationToken token)
@@ -161,6 +233,16 @@ namespace PBTikArenaLauncher
 
         public void Dispose()
         {
+            _http.Dispose();
+        }
+
+        /// <summary>
+        /// An absolute URL stays as it is; a relative one, such as "/files/client.zip", is taken
+        /// from `BaseUrl`.
+        /// </summary>
+        private Uri ResolveUrl(string url)
+        {
+            return new Uri(new Uri(BaseUrl + "/"), url);
         }
 
         /// <summary>

@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Windows.Forms;
+using ArenaServer;
 using PBTikArenaLauncher;
 using Xunit;
 
@@ -20,6 +24,44 @@ namespace LauncherTests
     /// </summary>
     internal static class Harness
     {
+        /// <summary>
+        /// Mono posts the form's await continuations to the thread that first made a Windows
+        /// Forms synchronization context, so every window of the tests lives on this one thread.
+        /// </summary>
+        private static readonly BlockingCollection<Action> UiQueue = StartUiThread();
+
+        private static BlockingCollection<Action> StartUiThread()
+        {
+            BlockingCollection<Action> queue = new BlockingCollection<Action>();
+            Thread ui = new Thread(() =>
+            {
+                SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+                foreach (Action work in queue.GetConsumingEnumerable()) work();
+            }) { IsBackground = true };
+            ui.SetApartmentState(ApartmentState.STA);
+            ui.Start();
+            return queue;
+        }
+
+        /// <summary>
+        /// Runs a test's body on the UI thread and rethrows its failure.
+        /// </summary>
+        public static void OnUi(Action body)
+        {
+            Exception error = null;
+            using (ManualResetEventSlim done = new ManualResetEventSlim())
+            {
+                UiQueue.Add(() =>
+                {
+                    try { body(); }
+                    catch (Exception ex) { error = ex; }
+                    finally { done.Set(); }
+                });
+                done.Wait();
+            }
+            if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
+        }
+
         public static string Ini => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.ini");
 
         public static void WriteIni(string serverUrl, string installDir)
@@ -53,9 +95,26 @@ namespace LauncherTests
         /// Shows a new window, as the launcher's start does; `beforeShow` sees it while its
         /// start-up texts still stand.
         /// </summary>
+        /// <summary>
+        /// Starts the arena stand-in on a free loopback port with a data file of one account;
+        /// `extra` adds or overrides status keys, e.g. ",\"ClientArchiveUrl\":\"...\"".
+        /// </summary>
+        public static StubServer StartServer(out string url, string extra = "", string patchDir = null, string clientDir = null)
+        {
+            TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            string data = Path.Combine(NewDir(), "arena.json");
+            File.WriteAllText(data, "{\"AuthOnline\":true,\"GameOnline\":false,\"BattleOnline\":true,\"OnlinePlayers\":1234," +
+                "\"PatchVersion\":\"2.0.1\",\"RequireClientArchiveSha256\":true,\"Accounts\":[{\"Username\":\"tester\"," +
+                "\"Password\":\"benar\",\"PlayerName\":\"Penguji\",\"RankName\":\"Kopral\",\"Cash\":1234567,\"Gp\":8900}]" + extra + "}");
+            url = "http://127.0.0.1:" + port;
+            return new StubServer(port, data, patchDir ?? NewClientDir(), clientDir ?? NewClientDir());
+        }
+
         public static LauncherForm Show(Action<LauncherForm> beforeShow = null)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             LauncherForm form = new LauncherForm();
             beforeShow?.Invoke(form);
             form.Show();
@@ -95,5 +154,7 @@ namespace LauncherTests
         }
 
         public static string Label(LauncherForm form, string name) => Field<Control>(form, name).Text;
+
+        public static string Badge(LauncherForm form, string name) => Field<string>(Field<Control>(form, name), "_value");
     }
 }

@@ -20,46 +20,55 @@ namespace LauncherTests
         [Fact]
         public void WindowStartsAndShowsServerUrlFromIni()
         {
-            WriteIni(NoServer + "/", NewDir());
-            using (LauncherForm form = Show(f => Assert.Equal("Server API: " + NoServer, Label(f, "_lblPatchDetail"))))
+            OnUi(() =>
             {
-                Assert.True(form.Visible);
-            }
+                WriteIni(NoServer + "/", NewDir());
+                using (LauncherForm form = Show(f => Assert.Equal("Server API: " + NoServer, Label(f, "_lblPatchDetail"))))
+                {
+                    Assert.True(form.Visible);
+                }
+            });
         }
 
         [Fact]
         public void SavedInstallFolderIsShownAtNextStartWithItsPresence()
         {
-            string client = NewClientDir();
-            WriteIni(NoServer, NewDir());
-            new PatchService().SaveInstallPath(client);
-            Assert.Contains("ServerUrl=" + NoServer, File.ReadAllText(Ini));
-            using (LauncherForm form = Show())
+            OnUi(() =>
             {
-                Assert.Equal(client, Field<TextBox>(form, "_txtInstallPath").Text);
-                Assert.Contains("terdeteksi", Label(form, "_lblClientState"));
-                Assert.NotNull(Find(form, "PLAY GAME"));
-            }
+                string client = NewClientDir();
+                WriteIni(NoServer, NewDir());
+                new PatchService().SaveInstallPath(client);
+                Assert.Contains("ServerUrl=" + NoServer, File.ReadAllText(Ini));
+                using (LauncherForm form = Show())
+                {
+                    Assert.Equal(client, Field<TextBox>(form, "_txtInstallPath").Text);
+                    Assert.Contains("terdeteksi", Label(form, "_lblClientState"));
+                    Assert.NotNull(Find(form, "PLAY GAME"));
+                }
 
-            File.WriteAllText(Ini, "ServerUrl=" + NoServer + "\n");
-            string fallback = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Client");
-            Assert.Equal(fallback, new PatchService().DetectInitialInstallPath());
-            Assert.False(PatchService.IsClientPresent(NewDir()));
+                File.WriteAllText(Ini, "ServerUrl=" + NoServer + "\n");
+                string fallback = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Client");
+                Assert.Equal(fallback, new PatchService().DetectInitialInstallPath());
+                Assert.False(PatchService.IsClientPresent(NewDir()));
+            });
         }
 
         [Fact]
         public void PlayGameStartsTheGameInItsFolder()
         {
-            string client = NewClientDir();
-            WriteIni(NoServer, client);
-            using (LauncherForm form = Show())
+            OnUi(() =>
             {
-                Click(form, "PLAY GAME");
-                string log = Path.Combine(client, "PointBlank.launch.txt");
-                PumpUntil(() => Label(form, "_lblPatchStatus").Contains("diluncurkan"));
-                PumpUntil(() => File.Exists(log));
-                Assert.Contains("cwd: " + client, File.ReadAllText(log));
-            }
+                string client = NewClientDir();
+                WriteIni(NoServer, client);
+                using (LauncherForm form = Show())
+                {
+                    Click(form, "PLAY GAME");
+                    string log = Path.Combine(client, "PointBlank.launch.txt");
+                    PumpUntil(() => Label(form, "_lblPatchStatus").Contains("diluncurkan"));
+                    PumpUntil(() => File.Exists(log));
+                    Assert.Contains("cwd: " + client, File.ReadAllText(log));
+                }
+            });
         }
 
         [Fact]
@@ -98,15 +107,18 @@ namespace LauncherTests
         [Fact]
         public void SettingButtonStartsPbConfigFromInstallFolder()
         {
-            string client = NewClientDir();
-            WriteIni(NoServer, client);
-            using (LauncherForm form = Show())
+            OnUi(() =>
             {
-                Click(form, "Setting (PBConfig)");
-                string log = Path.Combine(client, "PBConfig.launch.txt");
-                PumpUntil(() => File.Exists(log));
-                Assert.Contains("cwd: " + client, File.ReadAllText(log));
-            }
+                string client = NewClientDir();
+                WriteIni(NoServer, client);
+                using (LauncherForm form = Show())
+                {
+                    Click(form, "Setting (PBConfig)");
+                    string log = Path.Combine(client, "PBConfig.launch.txt");
+                    PumpUntil(() => File.Exists(log));
+                    Assert.Contains("cwd: " + client, File.ReadAllText(log));
+                }
+            });
         }
 
         [Fact]
