@@ -7,12 +7,17 @@
  * The server's API, whose JSON fields carry the names of the records in Models.cs:
  *   GET  /api/status          a ServerStatusInfo
  *   POST /api/login           {"Username","Password"}, answered by a LoginResult
+ *   GET  /api/patch/manifest  {"Version","Files":[ManifestEntry, ...]}
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
+using System.Net;
 using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
@@ -22,12 +27,22 @@ namespace PBTikArenaLauncher
 {
     public sealed class PatchService : IDisposable
     {
+        /// <summary>
+        /// The patch manifest as the server sends it.
+        /// </summary>
+        private sealed class PatchManifest
+        {
+            public string Version { get; set; }
+            public List<ManifestEntry> Files { get; set; }
+        }
+
         private const string GameExe = "PointBlank.exe";
         /// <summary>
         /// The two runtime DLLs of the Visual C++ 2013 x86 redistributable that the game loads.
         /// </summary>
         private static readonly string[] VcRedist2013Dlls = { "msvcr120.dll", "msvcp120.dll" };
         private const string VcRedistDownloadUrl = "https://aka.ms/highdpimfc2013x86enu";
+        private const double MegaByte = 1024 * 1024;
 
         /// <summary>
         /// The settings file sits in the launcher's own folder, as the form's hint tells the user.
@@ -221,19 +236,163 @@ namespace PBTikArenaLauncher
             }
         }
 
-        public Task<PatchSummary> CheckAndApplyPatchesAsync(string installDir, Action<ProgressInfo> progress, CancellationToken token)
+        /// <summary>
+        /// Reads the manifest and replaces each file of the install folder that is missing or
+        /// differs from its entry in size or SHA-256: the download goes to a ".part" file, is checked
+        /// against the entry's hash and then moved over the old file. The token cancels it with an
+        /// `OperationCanceledException`; a bad answer or hash throws, and the form shows the message.
+        /// </summary>
+        public async Task<PatchSummary> CheckAndApplyPatchesAsync(string installDir, Action<ProgressInfo> progress, CancellationToken token)
         {
-            throw new NotImplementedException();
+            progress(new ProgressInfo { StatusText = "Memeriksa manifest patch...", DetailText = BuildUrl("/api/patch/manifest") });
+            string body;
+            using (HttpResponseMessage resp = await _http.GetAsync(BuildUrl("/api/patch/manifest"), token))
+            {
+                resp.EnsureSuccessStatusCode();
+                body = await resp.Content.ReadAsStringAsync();
+            }
+            PatchManifest manifest = _json.Deserialize<PatchManifest>(body);
+            int updated = 0;
+            for (int i = 0; i < manifest.Files.Count; i++)
+            {
+                token.ThrowIfCancellationRequested();
+                ManifestEntry entry = manifest.Files[i];
+                string target = Path.Combine(installDir, entry.RelativePath.Replace('/', Path.DirectorySeparatorChar));
+                int percent = i * 100 / manifest.Files.Count;
+                string status = string.Format("Memeriksa file {0}/{1}: {2}", i + 1, manifest.Files.Count, entry.RelativePath);
+                progress(new ProgressInfo { Percent = percent, StatusText = status, DetailText = "Verifikasi SHA-256..." });
+                if (File.Exists(target) && new FileInfo(target).Length == entry.Size
+                    && string.Equals(await Task.Run(() => Sha256(target)), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    continue;
+                }
+
+                Directory.CreateDirectory(Path.GetDirectoryName(target));
+                string part = target + ".part";
+                await DownloadAsync(entry.DownloadUrl, part, false, percent, (i + 1) * 100 / manifest.Files.Count, status, progress, token);
+                if (!string.Equals(await Task.Run(() => Sha256(part)), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                {
+                    File.Delete(part);
+                    throw new InvalidDataException("SHA-256 file patch " + entry.RelativePath + " tidak cocok dengan manifest.");
+                }
+                File.Delete(target);
+                File.Move(part, target);
+                updated++;
+            }
+            return new PatchSummary
+            {
+                Version = manifest.Version,
+                TotalFiles = manifest.Files.Count,
+                UpdatedFiles = updated,
+                Message = updated == 0 ? "Client sudah versi terbaru (" + manifest.Version + ")." : "Patch " + manifest.Version + " terpasang: " + updated + " file diperbarui."
+            };
         }
 
-        public Task InstallFullClientAsync(string installDir, string archiveUrl, string expectedSha256, bool requireSha256, Action<ProgressInfo> progress, CancellationToken token)
+        /// <summary>
+        /// Downloads the client archive to "client.zip.part" in the install folder; a cancel keeps
+        /// the part and the next call resumes it with a Range request, starting over when the server
+        /// answers 200. A hash that differs from the expected one deletes the part and throws. The
+        /// archive is then extracted over the install folder and a desktop shortcut is written as a
+        /// plain ".url" file.
+        /// </summary>
+        public async Task InstallFullClientAsync(string installDir, string archiveUrl, string expectedSha256, bool requireSha256, Action<ProgressInfo> progress, CancellationToken token)
         {
-            throw new NotImplementedException();
+            if (string.IsNullOrWhiteSpace(archiveUrl))
+            {
+                throw new InvalidOperationException("Server tidak memberikan URL paket client.");
+            }
+            if (requireSha256 && string.IsNullOrWhiteSpace(expectedSha256))
+            {
+                throw new InvalidOperationException("Server mewajibkan verifikasi SHA-256, tetapi hash paket client tidak tersedia.");
+            }
+
+            Directory.CreateDirectory(installDir);
+            string part = Path.Combine(installDir, "client.zip.part");
+            await DownloadAsync(archiveUrl, part, true, 0, 100, "Mengunduh paket client...", progress, token);
+
+            progress(new ProgressInfo { Percent = 100, StatusText = "Memverifikasi SHA-256 paket client...", DetailText = part });
+            string actual = await Task.Run(() => Sha256(part));
+            if (!string.IsNullOrWhiteSpace(expectedSha256) && !string.Equals(actual, expectedSha256.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                File.Delete(part);
+                throw new InvalidDataException("SHA-256 paket client tidak cocok (diharapkan " + expectedSha256 + ", didapat " + actual + "). File unduhan dihapus.");
+            }
+
+            progress(new ProgressInfo { Percent = 100, StatusText = "Mengekstrak paket client...", DetailText = installDir });
+            await Task.Run(() =>
+            {
+                using (ZipArchive zip = ZipFile.OpenRead(part))
+                {
+                    foreach (ZipArchiveEntry entry in zip.Entries)
+                    {
+                        string target = Path.Combine(installDir, entry.FullName);
+                        Directory.CreateDirectory(Path.GetDirectoryName(target));
+                        if (entry.Name.Length > 0) entry.ExtractToFile(target, true);
+                    }
+                }
+            });
+            File.Delete(part);
+
+            string desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
+            Directory.CreateDirectory(desktop);
+            string exe = Path.Combine(installDir, GameExe);
+            File.WriteAllText(Path.Combine(desktop, "PB TIK Arena.url"),
+                "[InternetShortcut]\r\nURL=" + new Uri(exe).AbsoluteUri + "\r\nWorkingDirectory=" + installDir + "\r\nIconFile=" + exe + "\r\nIconIndex=0\r\n");
         }
 
         public void Dispose()
         {
             _http.Dispose();
+        }
+
+        /// <summary>
+        /// Streams a URL into `part`, reporting bytes and speed. With `resume` and a part already
+        /// there it asks for the rest with "Range: bytes=N-" and appends when the server answers 206;
+        /// any other answer writes the part anew. Percent runs from `fromPercent` to `toPercent`.
+        /// </summary>
+        private async Task DownloadAsync(string url, string part, bool resume, int fromPercent, int toPercent, string status, Action<ProgressInfo> progress, CancellationToken token)
+        {
+            long have = resume && File.Exists(part) ? new FileInfo(part).Length : 0;
+            using (HttpRequestMessage req = new HttpRequestMessage(HttpMethod.Get, ResolveUrl(url)))
+            {
+                if (have > 0) req.Headers.Range = new RangeHeaderValue(have, null);
+                using (HttpResponseMessage resp = await _http.SendAsync(req, HttpCompletionOption.ResponseHeadersRead, token))
+                {
+                    resp.EnsureSuccessStatusCode();
+                    if (resp.StatusCode != HttpStatusCode.PartialContent) have = 0;
+                    long total = have + (resp.Content.Headers.ContentLength ?? 0);
+                    long done = have;
+                    Stopwatch clock = Stopwatch.StartNew();
+                    using (Stream input = await resp.Content.ReadAsStreamAsync())
+                    using (FileStream output = new FileStream(part, have > 0 ? FileMode.Append : FileMode.Create))
+                    {
+                        byte[] buffer = new byte[81920];
+                        int read;
+                        while ((read = await input.ReadAsync(buffer, 0, buffer.Length, token)) > 0)
+                        {
+                            await output.WriteAsync(buffer, 0, read, token);
+                            done += read;
+                            double speed = (done - have) / MegaByte / Math.Max(0.001, clock.Elapsed.TotalSeconds);
+                            progress(new ProgressInfo
+                            {
+                                Percent = total > 0 ? fromPercent + (int)((toPercent - fromPercent) * done / total) : fromPercent,
+                                StatusText = status,
+                                DetailText = string.Format("{0:0.0} / {1:0.0} MB | {2:0.00} MB/s", done / MegaByte, total / MegaByte, speed),
+                                SpeedMBps = speed
+                            });
+                        }
+                    }
+                }
+            }
+        }
+
+        private static string Sha256(string file)
+        {
+            using (SHA256 sha = SHA256.Create())
+            using (FileStream fs = File.OpenRead(file))
+            {
+                return BitConverter.ToString(sha.ComputeHash(fs)).Replace("-", "").ToLowerInvariant();
+            }
         }
 
         /// <summary>

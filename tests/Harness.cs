@@ -62,6 +62,18 @@ namespace LauncherTests
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
+        /// <summary>
+        /// Mono reads the desktop folder from XDG_DESKTOP_DIR, so shortcuts land in a test folder.
+        /// </summary>
+        public static readonly string Desktop = UseTestDesktop();
+
+        private static string UseTestDesktop()
+        {
+            string dir = NewDir();
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", dir);
+            return dir;
+        }
+
         public static string Ini => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher.ini");
 
         public static void WriteIni(string serverUrl, string installDir)

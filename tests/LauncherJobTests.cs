@@ -62,6 +62,8 @@ namespace LauncherTests
                 WriteIni(NoServer, client);
                 using (LauncherForm form = Show())
                 {
+                    // The start-up patch check fails at once here; its text would hide the launch's.
+                    PumpUntil(() => Label(form, "_lblPatchStatus") == "Gagal cek / unduh patch.");
                     Click(form, "PLAY GAME");
                     string log = Path.Combine(client, "PointBlank.launch.txt");
                     PumpUntil(() => Label(form, "_lblPatchStatus").Contains("diluncurkan"));

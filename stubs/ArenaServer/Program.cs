@@ -91,8 +91,9 @@ namespace ArenaServer
             }
             catch (Exception ex)
             {
-                Console.WriteLine(ex);
-                ctx.Response.StatusCode = 500;
+                // A launcher that cancels a download hangs up after the headers went out.
+                Console.WriteLine(ex.Message);
+                try { ctx.Response.StatusCode = 500; } catch (InvalidOperationException) { }
             }
             finally
             {
