@@ -261,8 +261,7 @@ namespace PBTikArenaLauncher
                 int percent = i * 100 / manifest.Files.Count;
                 string status = string.Format("Memeriksa file {0}/{1}: {2}", i + 1, manifest.Files.Count, entry.RelativePath);
                 progress(new ProgressInfo { Percent = percent, StatusText = status, DetailText = "Verifikasi SHA-256..." });
-                if (File.Exists(target) && new FileInfo(target).Length == entry.Size
-                    && string.Equals(await Task.Run(() => Sha256(target)), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                if (File.Exists(target) && new FileInfo(target).Length == entry.Size && await HasSha256Async(target, entry.Sha256))
                 {
                     continue;
                 }
@@ -270,7 +269,7 @@ namespace PBTikArenaLauncher
                 Directory.CreateDirectory(Path.GetDirectoryName(target));
                 string part = target + ".part";
                 await DownloadAsync(entry.DownloadUrl, part, false, percent, (i + 1) * 100 / manifest.Files.Count, status, progress, token);
-                if (!string.Equals(await Task.Run(() => Sha256(part)), entry.Sha256, StringComparison.OrdinalIgnoreCase))
+                if (!await HasSha256Async(part, entry.Sha256))
                 {
                     File.Delete(part);
                     throw new InvalidDataException("SHA-256 file patch " + entry.RelativePath + " tidak cocok dengan manifest.");
@@ -384,6 +383,14 @@ namespace PBTikArenaLauncher
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Hashes off the UI thread and compares without regard to the hex digits' case.
+        /// </summary>
+        private static async Task<bool> HasSha256Async(string file, string expected)
+        {
+            return string.Equals(await Task.Run(() => Sha256(file)), expected, StringComparison.OrdinalIgnoreCase);
         }
 
         private static string Sha256(string file)
