@@ -67,7 +67,7 @@ namespace LauncherTests
                     Click(form, "PLAY GAME");
                     string log = Path.Combine(client, "PointBlank.launch.txt");
                     PumpUntil(() => Label(form, "_lblPatchStatus").Contains("diluncurkan"));
-                    PumpUntil(() => File.Exists(log));
+                    PumpUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("cwd: "));
                     Assert.Contains("cwd: " + client, File.ReadAllText(log));
                 }
             });
@@ -117,7 +117,7 @@ namespace LauncherTests
                 {
                     Click(form, "Setting (PBConfig)");
                     string log = Path.Combine(client, "PBConfig.launch.txt");
-                    PumpUntil(() => File.Exists(log));
+                    PumpUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("cwd: "));
                     Assert.Contains("cwd: " + client, File.ReadAllText(log));
                 }
             });

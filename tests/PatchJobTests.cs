@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -76,26 +77,29 @@ namespace LauncherTests
         {
             OnUi(() =>
             {
-                string url, dir = NewDir();
-                using (StartServer(out url))
+                // This server takes each request and never answers, so each operation is still
+                // running at the Batal click; a quick answer could end it before the click.
+                TcpListener silent = new TcpListener(IPAddress.Loopback, 0);
+                silent.Start();
+                string dir = NewDir();
+                WriteIni("http://127.0.0.1:" + ((IPEndPoint)silent.LocalEndpoint).Port, dir);
+                using (LauncherForm form = Show())
                 {
-                    WriteIni(url, dir);
-                    using (LauncherForm form = Show())
-                    {
-                        PumpUntil(() => Label(form, "_lblPatchStatus") == "Client belum terpasang di folder target.");
-                        Click(form, "INSTALL CLIENT");
-                        Click(form, "Batal");
-                        PumpUntil(() => Label(form, "_lblPatchStatus") == "Download client dijeda/dibatalkan (.part disimpan untuk resume).");
-                        Assert.Equal(Amber, Field<Control>(form, "_lblPatchStatus").ForeColor);
-                        Assert.False(PatchService.IsClientPresent(dir));
+                    typeof(LauncherForm).GetField("_lastStatus", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .SetValue(form, new ServerStatusInfo { Reachable = true, ClientArchiveUrl = "/files/client.zip" });
+                    Click(form, "INSTALL CLIENT");
+                    Click(form, "Batal");
+                    PumpUntil(() => Label(form, "_lblPatchStatus") == "Download client dijeda/dibatalkan (.part disimpan untuk resume).");
+                    Assert.Equal(Amber, Field<Control>(form, "_lblPatchStatus").ForeColor);
+                    Assert.False(PatchService.IsClientPresent(dir));
 
-                        // The patch check that a folder change starts.
-                        typeof(LauncherForm).GetMethod("RunPatchCheckAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
-                        Click(form, "Batal");
-                        PumpUntil(() => Label(form, "_lblPatchStatus") == "Pemeriksaan / download patch dibatalkan.");
-                        Assert.DoesNotContain(Directory.GetFiles(dir), f => !f.EndsWith(".part"));
-                    }
+                    // The patch check that a folder change starts.
+                    typeof(LauncherForm).GetMethod("RunPatchCheckAsync", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+                    Click(form, "Batal");
+                    PumpUntil(() => Label(form, "_lblPatchStatus") == "Pemeriksaan / download patch dibatalkan.");
+                    Assert.Empty(Directory.GetFiles(dir));
                 }
+                silent.Stop();
             });
         }
 
