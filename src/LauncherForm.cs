@@ -1379,8 +1379,8 @@ namespace PBTikArenaLauncher
                 string pct = _value + "%";
                 using (Font pf = new Font("Consolas", 9.5f, FontStyle.Bold))
                 using (SolidBrush ptb = new SolidBrush(TextColor))
+                using (StringFormat sf = new StringFormat())
                 {
-                    StringFormat sf = new StringFormat();
                     sf.Alignment = StringAlignment.Center;
                     sf.LineAlignment = StringAlignment.Center;
                     // The text is drawn twice: first a translucent dark copy shifted 1 pixel as a
