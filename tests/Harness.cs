@@ -104,10 +104,6 @@ namespace LauncherTests
         }
 
         /// <summary>
-        /// Shows a new window, as the launcher's start does; `beforeShow` sees it while its
-        /// start-up texts still stand.
-        /// </summary>
-        /// <summary>
         /// Starts the arena stand-in on a free loopback port with a data file of one account;
         /// `extra` adds or overrides status keys, e.g. ",\"ClientArchiveUrl\":\"...\"".
         /// </summary>
@@ -125,6 +121,10 @@ namespace LauncherTests
             return new StubServer(port, data, patchDir ?? NewClientDir(), clientDir ?? NewClientDir());
         }
 
+        /// <summary>
+        /// Shows a new window, as the launcher's start does; `beforeShow` sees it while its
+        /// start-up texts still stand.
+        /// </summary>
         public static LauncherForm Show(Action<LauncherForm> beforeShow = null)
         {
             LauncherForm form = new LauncherForm();
