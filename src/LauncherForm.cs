@@ -523,7 +523,7 @@ namespace PBTikArenaLauncher
             }
 
             // Vertical line accents
-            using (Pen pOverlay = new Pen(Color.FromArgb(25, 148, 163, 184), 1))
+            using (Pen pOverlay = new Pen(Color.FromArgb(25, MutedText), 1))
             {
                 // A faint line every 28 pixels: on the 940-wide client that is x=0, 28, … 924, 34
                 // lines.
@@ -1246,7 +1246,7 @@ namespace PBTikArenaLauncher
                     g.DrawString(_title, f, tb, 14, 10);
                 }
 
-                using (Pen underline = new Pen(Color.FromArgb(40, 148, 163, 184), 1))
+                using (Pen underline = new Pen(Color.FromArgb(40, MutedText), 1))
                 {
                     g.DrawLine(underline, 14, 30, Width - 14, 30);
                 }
@@ -1386,7 +1386,7 @@ namespace PBTikArenaLauncher
                     // The text is drawn twice: first a translucent dark copy shifted 1 pixel as a
                     // shadow, then the light text on top, which keeps the percentage readable over
                     // both ends of the gradient.
-                    using (SolidBrush sb = new SolidBrush(Color.FromArgb(200, 11, 17, 32)))
+                    using (SolidBrush sb = new SolidBrush(Color.FromArgb(200, BgColor)))
                     {
                         g.DrawString(pct, pf, sb, new RectangleF(1, 1, Width, Height), sf);
                     }
